@@ -111,7 +111,6 @@ public sealed class PdfWatcherWorker : BackgroundService
                 return;
 
             var fileName = Path.GetFileName(path);
-            var watchRoot = Path.GetDirectoryName(path);
 
             // Skip processing if the file itself is already fiscalised.
             if (fileName.StartsWith(FiscalPrefix, StringComparison.OrdinalIgnoreCase))
@@ -125,6 +124,7 @@ public sealed class PdfWatcherWorker : BackgroundService
             if (!FileUtils.WaitForFileReady(path, 30000, 500))
                 return;
 
+            await _sem.WaitAsync(ct);
             try
             {
                 using var api = new ApiClient(baseUrl, token);
@@ -133,13 +133,11 @@ public sealed class PdfWatcherWorker : BackgroundService
                 // Save processed file in output folder
                 var savePath = FileUtils.SafeOutputPath(output, Path.GetFileName(path));
 
-                string fiscalisedNameTarget = FileUtils.SafePrefixedPath(watchRoot, FiscalPrefix, fileName);
-
                 await File.WriteAllBytesAsync(savePath, pdfBytes, ct);
 
                 // Success message to console
                 Console.ForegroundColor = ConsoleColor.Green;
-                Console.WriteLine("✔ Fiscalised file saved: " + fiscalisedNameTarget);
+                Console.WriteLine("✔ Fiscalised file saved: " + savePath);
                 Console.ResetColor();
             }
             finally

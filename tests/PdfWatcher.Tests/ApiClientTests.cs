@@ -31,5 +31,20 @@ namespace PdfWatcher.Tests
             api.Reply = _ => (401, "text/plain", Utf8("no"));
             await Assert.ThrowsAsync<HttpRequestException>(() => ApiClient.LoginAsync(api.BaseUrl, "user", "bad"));
         }
+
+        [Fact]
+        public async Task PostAsync_AddsLeadingSlash_AndCarriesApiKey()
+        {
+            using var api = new TestApi();
+            api.Reply = _ => (200, "text/plain", Utf8("ok"));
+            using var client = new ApiClient(api.BaseUrl, "key-8");
+
+            using var reply = await client.PostAsync("receipts/pdf/process", new StringContent("x"));
+
+            Assert.True(reply.IsSuccessStatusCode);
+            var request = api.Requests.Single();
+            Assert.Equal("/receipts/pdf/process", request.Path);
+            Assert.Equal("key-8", request.ApiKey);
+        }
     }
 }

@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
 using System.Threading.Tasks;
 
 namespace PdfWatcher.Tests
@@ -20,6 +21,9 @@ namespace PdfWatcher.Tests
         public string BaseUrl { get; }
         public ConcurrentQueue<Request> Requests { get; } = new ConcurrentQueue<Request>();
         public Func<Request, (int Status, string ContentType, byte[] Body)> Reply { get; set; }
+        public int DelayMs { get; set; }
+        public int MaxInFlight { get; private set; }
+        private int _inFlight;
 
         public TestApi()
         {
@@ -39,28 +43,38 @@ namespace PdfWatcher.Tests
         {
             while (_listener.IsListening)
             {
-                HttpListenerContext ctx;
                 try
                 {
-                    ctx = await _listener.GetContextAsync();
+                    var ctx = await _listener.GetContextAsync();
+                    // Each request is answered on its own, so overlapping uploads can be counted.
+                    _ = Task.Run(() => AnswerAsync(ctx));
                 }
                 catch (Exception)
                 {
                     return; // stopped
                 }
-
-                using var body = new MemoryStream();
-                await ctx.Request.InputStream.CopyToAsync(body);
-                var request = new Request(ctx.Request.Url.AbsolutePath, ctx.Request.Headers["X-API-Key"],
-                    ctx.Request.ContentType, body.ToArray());
-                Requests.Enqueue(request);
-
-                var (status, contentType, reply) = Reply(request);
-                ctx.Response.StatusCode = status;
-                ctx.Response.ContentType = contentType;
-                await ctx.Response.OutputStream.WriteAsync(reply);
-                ctx.Response.Close();
             }
+        }
+
+        private async Task AnswerAsync(HttpListenerContext ctx)
+        {
+            var inFlight = Interlocked.Increment(ref _inFlight);
+            lock (Requests)
+                MaxInFlight = Math.Max(MaxInFlight, inFlight);
+
+            using var body = new MemoryStream();
+            await ctx.Request.InputStream.CopyToAsync(body);
+            var request = new Request(ctx.Request.Url.AbsolutePath, ctx.Request.Headers["X-API-Key"],
+                ctx.Request.ContentType, body.ToArray());
+            Requests.Enqueue(request);
+            await Task.Delay(DelayMs);
+
+            var (status, contentType, reply) = Reply(request);
+            ctx.Response.StatusCode = status;
+            ctx.Response.ContentType = contentType;
+            await ctx.Response.OutputStream.WriteAsync(reply);
+            Interlocked.Decrement(ref _inFlight);
+            ctx.Response.Close();
         }
 
         public void Dispose() => _listener.Close();
