@@ -139,16 +139,21 @@ namespace Shared
         }
 
 
+        // Machine scope alone lets any program on this machine unprotect the blob, so the token is
+        // also bound to this entropy.
+        private static readonly byte[] TokenEntropy = Encoding.UTF8.GetBytes("PdfWatcher.AppConfig.Token");
+
         /// <summary>
-        /// Machine scope lets any account on this machine decrypt, which lets a service account
-        /// read a token saved by another user; the blob cannot be read on another machine.
+        /// Machine scope lets a service account read a token saved by another user; the entropy
+        /// keeps a plain machine-scope unprotect by another program from reading it, and the blob
+        /// cannot be read on another machine.
         /// </summary>
         private static string Encrypt(string plaintext)
         {
             // DPAPI with machine scope (so LocalSystem can decrypt)
             var protectedBytes = ProtectedData.Protect(
                 Encoding.UTF8.GetBytes(plaintext),
-                optionalEntropy: null,
+                optionalEntropy: TokenEntropy,
                 scope: DataProtectionScope.LocalMachine);
             return Convert.ToBase64String(protectedBytes);
         }
@@ -156,10 +161,22 @@ namespace Shared
         private static string Decrypt(string cipher)
         {
             var bytes = Convert.FromBase64String(cipher);
-            var plain = ProtectedData.Unprotect(
-                bytes,
-                optionalEntropy: null,
-                scope: DataProtectionScope.LocalMachine);
+            byte[] plain;
+            try
+            {
+                plain = ProtectedData.Unprotect(
+                    bytes,
+                    optionalEntropy: TokenEntropy,
+                    scope: DataProtectionScope.LocalMachine);
+            }
+            catch (CryptographicException)
+            {
+                // A token saved before the entropy was added still reads back until the next save.
+                plain = ProtectedData.Unprotect(
+                    bytes,
+                    optionalEntropy: null,
+                    scope: DataProtectionScope.LocalMachine);
+            }
             return Encoding.UTF8.GetString(plain);
         }
     }

@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Security.Cryptography;
+using System.Text.Json;
 using Shared;
 using Xunit;
 
@@ -31,6 +33,10 @@ namespace PdfWatcher.Tests
             var json = File.ReadAllText(ConfigPath);
             Assert.Contains("/tmp/out2", json);
             Assert.DoesNotContain("secret-token", json);
+
+            // Another program on this machine, unprotecting with machine scope alone, cannot read it.
+            var blob = Convert.FromBase64String(JsonDocument.Parse(json).RootElement.GetProperty("EncryptedToken").GetString());
+            Assert.ThrowsAny<CryptographicException>(() => ProtectedData.Unprotect(blob, null, DataProtectionScope.LocalMachine));
         }
 
         [Fact]
