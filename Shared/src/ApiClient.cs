@@ -177,11 +177,11 @@ namespace Shared
             // Throws for the failure path after the file has already gone to the error folder.
             resp.EnsureSuccessStatusCode();
 
-            var ct = resp.Content.Headers.ContentType?.MediaType;
+            var mediaType = resp.Content.Headers.ContentType?.MediaType;
             // Parameters such as charset are ignored because only MediaType is compared,
             // case-insensitively.
-            if (!string.Equals(ct, "application/pdf", StringComparison.OrdinalIgnoreCase))
-                throw new InvalidOperationException("Unexpected content-type: " + ct);
+            if (!string.Equals(mediaType, "application/pdf", StringComparison.OrdinalIgnoreCase))
+                throw new InvalidOperationException("Unexpected content-type: " + mediaType);
 
             return await resp.Content.ReadAsByteArrayAsync();
         }
