@@ -19,7 +19,7 @@ namespace Shared
 
         private static readonly string ConfigPath = Path.Combine(ConfigDir, "config.json");
         private static readonly ReaderWriterLockSlim _lock = new();
-        private static Settings? _cache;
+        private static Settings _cache;
 
         private class Settings
         {
